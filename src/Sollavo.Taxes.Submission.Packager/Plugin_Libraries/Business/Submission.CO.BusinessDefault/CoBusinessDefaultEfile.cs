@@ -240,6 +240,7 @@ namespace CO.Partnership.Default
 
                 using (MemoryStream transformStream = new MemoryStream())
                 {
+                    manifestStream.Position = 0;
                     XPathDocument xpathDoc = new XPathDocument(manifestStream);
                     XsltArgumentList arguments = new XsltArgumentList();
 
