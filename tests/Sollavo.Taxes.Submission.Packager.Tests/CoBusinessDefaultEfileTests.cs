@@ -156,6 +156,17 @@ namespace Sollavo.Taxes.Submission.Packager.Tests
             Assert.Single(Entries(File.ReadAllBytes(packageFile)));
         }
 
+        [Fact]
+        public void PackagerHost_LoadsThePluginByItsKey_AndPacksTheReturn()
+        {
+            string packageFile = Path.Combine(folder, "package.zip");
+            string[] args = { WriteFile("return.xml", new Efile().Data), "0001", "CO", "OtherStateForm537", packageFile, WriteFile("attachments.zip", Zip("a.pdf")) };
+
+            Assert.Equal(1, PackagerHost.Program.Main(new string[0]));
+            Assert.Equal(0, PackagerHost.Program.Main(args));
+            Assert.Equal(new[] { "Forms/0001.xml", "SubmissionRoot/manifest.xml", "Attachments/a.pdf" }, Entries(File.ReadAllBytes(packageFile)).Keys);
+        }
+
         private string WriteFile(string name, byte[] content)
         {
             string path = Path.Combine(folder, name);
