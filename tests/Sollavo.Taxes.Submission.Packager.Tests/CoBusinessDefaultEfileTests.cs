@@ -106,12 +106,14 @@ namespace Sollavo.Taxes.Submission.Packager.Tests
             package.AddEfile(SubmissionPackagePaths.Forms, new TwEfile(), WrapTransform());
             package.AddManifest(SubmissionPackagePaths.SubmissionRoot, new TwEfile(), WrapTransform());
             ISubmissionPackage bytesPackage = new CoBusinessDefaultEfile();
-            bytesPackage.AddManifest(SubmissionPackagePaths.SubmissionRoot, Encoding.UTF8.GetBytes("<Manifest/>"), WrapTransform());
+            bytesPackage.AddManifest(SubmissionPackagePaths.IRSRoot, Encoding.UTF8.GetBytes("<Manifest/>"), WrapTransform());
 
             Dictionary<string, byte[]> entries = Entries(package.ToByteArray());
             Assert.Equal("Return", Xml(entries["Forms/0001.xml"]).DocumentElement.FirstChild.Name);
             Assert.Equal("StateSubmissionManifest", Xml(entries["SubmissionRoot/manifest.xml"]).DocumentElement.FirstChild.Name);
-            Assert.Equal("Manifest", Xml(Entries(bytesPackage.ToByteArray())["SubmissionRoot/manifest.xml"]).DocumentElement.FirstChild.Name);
+            XmlElement bytesManifest = (XmlElement)Xml(Entries(bytesPackage.ToByteArray())["irs/SubmissionRoot/manifest.xml"]).DocumentElement.FirstChild;
+            Assert.Equal("Manifest", bytesManifest.Name);
+            Assert.Equal(EfileNamespace, bytesManifest.GetAttribute("xmlns:efile"));
         }
 
         [Fact]

@@ -240,8 +240,7 @@ namespace CO.Partnership.Default
 
                 using (MemoryStream transformStream = new MemoryStream())
                 {
-                    manifestStream.Position = 0;
-                    XPathDocument xpathDoc = new XPathDocument(manifestStream);
+                    XPathDocument xpathDoc = new XPathDocument(new XmlNodeReader(submissionManifest));
                     XsltArgumentList arguments = new XsltArgumentList();
 
                     try 
@@ -252,7 +251,7 @@ namespace CO.Partnership.Default
                     {
                         throw;
                     }
-                    zipArchiveBuilder.Add(SubmissionPackagePaths.SubmissionRoot + PackagerConstants.ManifestFileName, transformStream);
+                    zipArchiveBuilder.Add(GetManifestPath(path), transformStream);
                 }
             }
         }
