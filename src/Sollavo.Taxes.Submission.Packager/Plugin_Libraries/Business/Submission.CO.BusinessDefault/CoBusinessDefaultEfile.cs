@@ -326,8 +326,7 @@ namespace CO.Partnership.Default
                     {
                         submissionManifest.Save(xmlWriter);
 
-                        string path2   = GetManifestPath(path);
-                        zipArchiveBuilder.Add(path2, xmlStream);
+                        zipArchiveBuilder.Add(GetManifestPath(path), xmlStream);
                     }
                 }
             }
@@ -543,8 +542,7 @@ namespace CO.Partnership.Default
             {
                 this.submissionManifest.Save(xmlWriter);
 
-                string path2 = GetManifestPath(path);
-                this.zipArchiveBuilder.Add(path2, xmlStream);
+                this.zipArchiveBuilder.Add(GetManifestPath(path), xmlStream);
             }
         }
 	}
