@@ -195,18 +195,18 @@ namespace CO.Partnership.Default
                 {
                     xml.Save(xmlWriter);
 
-                    using (MemoryStream transform2Stream = new MemoryStream())
+                    using (MemoryStream transformStream = new MemoryStream())
                     {
                         try 
                         {
-                            transform.Transform(new XmlNodeReader(xml), new XsltArgumentList(), transform2Stream);
+                            transform.Transform(new XmlNodeReader(xml), new XsltArgumentList(), transformStream);
                         }
                         catch (XsltException)
                         {
                             throw;
                         }
 
-                        zipArchiveBuilder.Add(GetEfileSubmissionPackagePath(path, efile.SubmissionId), transform2Stream);
+                        zipArchiveBuilder.Add(GetEfileSubmissionPackagePath(path, efile.SubmissionId), transformStream);
                     }
                 }
             }
