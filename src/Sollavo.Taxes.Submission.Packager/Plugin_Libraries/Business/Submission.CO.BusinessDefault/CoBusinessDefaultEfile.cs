@@ -21,7 +21,7 @@ namespace CO.Partnership.Default
     [SubmissionPackagePlugin ("CO.Business.Default.Submission.dll")]
 	public class CoBusinessDefaultEfile : ISubmissionPackage
 	{
-        private const long maxSubmissionPackageSizeByteCount = 2147483647;
+        private const long maxSubmissionPackageSizeByteCount = int.MaxValue;
         private const string StateSubmissionType1065 = "1065";
         protected BinaryAttachment binaryAttachment;
         protected string submissionId;
